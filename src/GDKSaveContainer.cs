@@ -1,0 +1,9 @@
+namespace Shipmate.Porting.GameCore
+{
+    public enum GDKSaveContainer
+    {
+        SaveData,
+        LocalSave,
+        MachineStorage
+    }
+}

@@ -1,0 +1,6 @@
+namespace SharedResources.Scripts
+{
+    public static class XboxHelperMethods
+    {
+    }
+}
