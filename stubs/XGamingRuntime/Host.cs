@@ -166,8 +166,9 @@ namespace Unity.XGamingRuntime
             return hr;
         }
 
+        /// <summary>A write takes one dispatch longer than a read, so calls that overlap can see each other's order.</summary>
         public static void XGameSaveSubmitUpdateAsync(XGameSaveUpdateHandle updateContext, Action<int> completionRoutine) =>
-            Complete(() => completionRoutine(XGameSaveSubmitUpdate(updateContext)));
+            Complete(() => Complete(() => completionRoutine(XGameSaveSubmitUpdate(updateContext))));
 
         #endregion
 
