@@ -108,8 +108,7 @@ namespace Unity.XGamingRuntime
         public static int XGameSaveEnumerateBlobInfo(XGameSaveContainerHandle container, out XGameSaveBlobInfo[] blobInfos)
         {
             var hr = Check(container);
-            blobInfos = hr != HR.S_OK ? null : container.Blobs
-                .Select(blob => new XGameSaveBlobInfo { Name = blob.Key, Size = (uint)blob.Value.Length }).ToArray();
+            blobInfos = hr != HR.S_OK ? null : container.Blobs.Keys.Select(name => new XGameSaveBlobInfo { Name = name }).ToArray();
             return hr;
         }
 
@@ -122,11 +121,8 @@ namespace Unity.XGamingRuntime
                 {
                     hr = HR.E_GS_BLOB_NOT_FOUND;
                 }
-                completionRoutine(hr, hr != HR.S_OK ? null : blobNames.Select(name => new XGameSaveBlob
-                {
-                    Info = new XGameSaveBlobInfo { Name = name, Size = (uint)container.Blobs[name].Length },
-                    Data = container.Blobs[name].ToArray(),
-                }).ToArray());
+                completionRoutine(hr, hr != HR.S_OK ? null : blobNames
+                    .Select(name => new XGameSaveBlob { Data = container.Blobs[name].ToArray() }).ToArray());
             });
 
         public static int XGameSaveCreateUpdate(XGameSaveContainerHandle container, string containerDisplayName,
@@ -198,7 +194,7 @@ namespace Unity.XGamingRuntime
         {
             public static int XblContextCreateHandle(XUserHandle user, out XblContextHandle context)
             {
-                context = new XblContextHandle { User = user };
+                context = new XblContextHandle();
                 return HR.S_OK;
             }
 
@@ -215,11 +211,7 @@ namespace Unity.XGamingRuntime
 
             public static void XblMultiplayerActivitySetActivityAsync(XblContextHandle context, XblMultiplayerActivityInfo activityInfo,
                 bool allowCrossPlatformJoin, Action<int> completionRoutine) =>
-                Multiplayer(() =>
-                {
-                    activityInfo.Xuid = context.User.Xuid;
-                    Host.Activity = activityInfo;
-                }, completionRoutine);
+                Multiplayer(() => Host.Activity = activityInfo, completionRoutine);
 
             public static void XblMultiplayerActivityDeleteActivityAsync(XblContextHandle context, Action<int> completionRoutine) =>
                 Multiplayer(() => Host.Activity = null, completionRoutine);
@@ -243,7 +235,7 @@ namespace Unity.XGamingRuntime
 
             public static int XblSocialManagerAddLocalUser(XUserHandle user, XblSocialManagerExtraDetailLevel extraLevelDetail)
             {
-                Host.SocialEvents.Add(new XblSocialManagerEvent { User = user, EventType = XblSocialManagerEventType.LocalUserAdded });
+                Host.SocialEvents.Add(new XblSocialManagerEvent { EventType = XblSocialManagerEventType.LocalUserAdded });
                 return HR.S_OK;
             }
 
@@ -251,7 +243,7 @@ namespace Unity.XGamingRuntime
                 XblRelationshipFilter filter, out XblSocialManagerUserGroupHandle group)
             {
                 group = new XblSocialManagerUserGroupHandle { Users = Host.Friends.ToArray() };
-                Host.SocialEvents.Add(new XblSocialManagerEvent { User = user, EventType = XblSocialManagerEventType.SocialUserGroupLoaded });
+                Host.SocialEvents.Add(new XblSocialManagerEvent { EventType = XblSocialManagerEventType.SocialUserGroupLoaded });
                 return HR.S_OK;
             }
 

@@ -51,10 +51,7 @@ namespace Unity.XGamingRuntime
 
     public class XGameInviteRegistrationToken { }
 
-    public class XblContextHandle
-    {
-        internal XUserHandle User;
-    }
+    public class XblContextHandle { }
 
     public class XblSocialManagerUserGroupHandle
     {
@@ -64,18 +61,15 @@ namespace Unity.XGamingRuntime
     public struct XGameSaveBlobInfo
     {
         public string Name;
-        public uint Size;
     }
 
     public struct XGameSaveBlob
     {
-        public XGameSaveBlobInfo Info;
         public byte[] Data;
     }
 
     public class XblMultiplayerActivityInfo
     {
-        public ulong Xuid;
         public string ConnectionString;
         public XblMultiplayerActivityJoinRestriction JoinRestriction;
         public uint MaxPlayers;
@@ -96,21 +90,19 @@ namespace Unity.XGamingRuntime
 
     public struct XblSocialManagerEvent
     {
-        public XUserHandle User;
         public XblSocialManagerEventType EventType;
-        public int Hr;
     }
 
-    public enum XblMultiplayerActivityJoinRestriction { Public, InviteOnly, Followed }
-    public enum XblMultiplayerActivityEncounterType { Default, Teammate, Opponent }
-    public enum XblSocialManagerExtraDetailLevel { NoExtraDetail, TitleHistoryLevel, PreferredColorLevel }
-    public enum XblPresenceFilter { Unknown, TitleOnline, TitleOffline, TitleOnlineOutsideTitle, AllOnline, AllOffline, AllTitle, All }
-    public enum XblRelationshipFilter { Unknown, Friends, Favorite }
-    public enum XblSocialManagerEventType { UsersAddedToSocialGraph, UsersRemovedFromSocialGraph, PresenceChanged, ProfilesChanged, SocialRelationshipsChanged, LocalUserAdded, SocialUserGroupLoaded, SocialUserGroupUpdated, UnknownEvent }
-    public enum XUserAddOptions { None, AddDefaultUserSilently, AllowGuests, AddDefaultUserAllowingUI }
-    public enum XUserPrivilegeOptions { None, AllUsers }
-    public enum XUserPrivilege { CrossPlay = 185, Multiplayer = 254, Communications = 252 }
-    public enum XUserPrivilegeDenyReasons { None, PurchaseRequired, Restricted, Banned, Unknown = -1 }
+    public enum XblMultiplayerActivityJoinRestriction { Followed }
+    public enum XblMultiplayerActivityEncounterType { Default }
+    public enum XblSocialManagerExtraDetailLevel { NoExtraDetail }
+    public enum XblPresenceFilter { All }
+    public enum XblRelationshipFilter { Friends }
+    public enum XblSocialManagerEventType { LocalUserAdded, SocialUserGroupLoaded }
+    public enum XUserAddOptions { AddDefaultUserSilently }
+    public enum XUserPrivilegeOptions { None }
+    public enum XUserPrivilege { Multiplayer = 254 }
+    public enum XUserPrivilegeDenyReasons { None, Restricted }
 
     public delegate void XGameInviteEventCallback(IntPtr context, string inviteUri);
 }
