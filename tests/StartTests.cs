@@ -4,7 +4,7 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void BootSignsInOpensBothProvidersAndStartsSessions()
+    public void BootSignsInOpensBothProvidersAndPumpsSessions()
     {
         var manager = Xbox.Ready();
 
@@ -13,5 +13,9 @@ public class StartTests
         Assert.NotNull(manager.Save);
         Assert.NotNull(manager.Sessions);
         Assert.True(manager.UserCanPlayOnline());
+
+        SDK.XBL.XblSocialManagerAddLocalUser(manager.User, XblSocialManagerExtraDetailLevel.NoExtraDetail);
+        Xbox.Frames(1);
+        Assert.Empty(Host.SocialEvents);
     }
 }

@@ -22,7 +22,7 @@ namespace Unity.XGamingRuntime
 
         internal static readonly Queue<Action> TaskQueue = new();
         internal static readonly Dictionary<(ulong, string), Dictionary<string, Dictionary<string, byte[]>>> Saves = new();
-        internal static readonly List<XblSocialManagerEvent> SocialEvents = new();
+        public static readonly List<XblSocialManagerEvent> SocialEvents = new();
         internal static readonly List<ulong> PendingRecentPlayers = new();
         internal static readonly Dictionary<XGameInviteRegistrationToken, XGameInviteEventCallback> InviteHandlers = new();
 
@@ -37,7 +37,7 @@ namespace Unity.XGamingRuntime
         }
     }
 
-    public static partial class SDK
+    public static class SDK
     {
         public static int XGameRuntimeInitialize() => HR.S_OK;
 
