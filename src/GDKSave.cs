@@ -38,8 +38,8 @@ public class GDKSave
     private void OnResume()
     {
         Debug.Log("GDKSave :: OnResume");
-        // Reconnects without awaiting, so an operation started right after resume may still see a
-        // provider closed at suspend.
+        // Reconnects without awaiting, so an operation started right after resume may still find
+        // no provider, and fails.
         FetchSaveProvider().Forget();
     }
 
@@ -64,11 +64,13 @@ public class GDKSave
         if (_saveProvider != null)
         {
             SDK.XGameSaveCloseProvider(_saveProvider);
+            _saveProvider = null;
         }
 
         if (_localSaveProvider != null)
         {
             SDK.XGameSaveCloseProvider(_localSaveProvider);
+            _localSaveProvider = null;
         }
     }
 
@@ -158,13 +160,18 @@ public class GDKSave
     
     /// <summary>
     /// Runs outside the operation queue and synchronously, so it may run alongside a queued write.
-    /// The result codes of both calls are ignored.
+    /// A failure, of the container creation or of the enumeration, throws GDKStorageException.
     /// </summary>
     private string[] ListFiles(XGameSaveProviderHandle saveProvider, string containerName)
     {
         SDK.XGameSaveCreateContainer(saveProvider, containerName, out var containerHandle);
         
-        SDK.XGameSaveEnumerateBlobInfo(containerHandle, out XGameSaveBlobInfo[] blobInfo);
+        var hresult = SDK.XGameSaveEnumerateBlobInfo(containerHandle, out XGameSaveBlobInfo[] blobInfo);
+        SDK.XGameSaveCloseContainer(containerHandle);
+        if (hresult != 0)
+        {
+            throw new GDKStorageException("Error listing files of " + containerName + " with result " + ResultCodeHelper.GetFailureReason(hresult), hresult, null);
+        }
 
         return blobInfo.Select(info => info.Name).ToArray();
     }
@@ -172,17 +179,19 @@ public class GDKSave
     private async UniTask SaveFile(string fileName, byte[] data, XGameSaveProviderHandle saveProvider, string containerName)
     {
         // Incremented before waiting in the queue, so a suspend that arrives while this write is
-        // still queued also waits for it. Only writes are counted; reads, deletes and existence
+        // still queued also waits for it. Only writes and deletes are counted; reads and existence
         // checks are not.
         _saveCount++;
         await VerifyAndWaitForOtherStorageTasks();
+        XGameSaveContainerHandle containerHandle = null;
+        XGameSaveUpdateHandle setHandle = null;
         
         try
         {
-            SDK.XGameSaveCreateContainer(saveProvider, containerName, out var containerHandle);
+            SDK.XGameSaveCreateContainer(saveProvider, containerName, out containerHandle);
          
             // The container name is also passed as the display name of the update.
-            SDK.XGameSaveCreateUpdate(containerHandle, containerName, out var setHandle);
+            SDK.XGameSaveCreateUpdate(containerHandle, containerName, out setHandle);
 
             SDK.XGameSaveSubmitBlobWrite(setHandle, fileName, data);
 
@@ -208,6 +217,8 @@ public class GDKSave
         }
         finally
         {
+            SDK.XGameSaveCloseUpdate(setHandle);
+            SDK.XGameSaveCloseContainer(containerHandle);
             DequeuePendingStorageTasks();
             _saveCount--;
         }
@@ -232,13 +243,16 @@ public class GDKSave
     }
     private async UniTask DeleteFile(string fileName, XGameSaveProviderHandle saveProvider, string containerName)
     {
+        // A delete writes too, so suspend waits for it as well.
+        _saveCount++;
         await VerifyAndWaitForOtherStorageTasks();
+        XGameSaveContainerHandle containerHandle = null;
 
         try
         {
             Debug.Log($"GameCorePlatformStorage:: DeleteFile:: EStorageType.CLOUD : ");
 
-            SDK.XGameSaveCreateContainer(saveProvider, containerName, out var containerHandle);
+            SDK.XGameSaveCreateContainer(saveProvider, containerName, out containerHandle);
             Debug.Log($"GameCorePlatformStorage:: DeleteFile:: containerHandle created for deletion: ");
 
             var taskSrc = new UniTaskCompletionSource<bool>();
@@ -257,12 +271,14 @@ public class GDKSave
 
                     if (hresultForDeletion != 0)
                     {
+                        SDK.XGameSaveCloseUpdate(updateHandle);
                         taskSrc.TrySetException(new Exception($"Error deleting blob {fileName} with result {hresultForDeletion}"));
                         return;
                     }
 
                     // The delete is committed synchronously inside the read callback.
                     var updateResult = SDK.XGameSaveSubmitUpdate(updateHandle);
+                    SDK.XGameSaveCloseUpdate(updateHandle);
                     if (updateResult != 0)
                     {
                         taskSrc.TrySetException(new GDKStorageException(
@@ -289,7 +305,9 @@ public class GDKSave
         }
         finally
         {
+            SDK.XGameSaveCloseContainer(containerHandle);
             DequeuePendingStorageTasks();
+            _saveCount--;
         }
     }
 
@@ -322,6 +340,7 @@ public class GDKSave
 
         SDK.XGameSaveReadBlobDataAsync(containerHandle, new string[] { fileName }, (hresult, blobs) =>
         {
+            SDK.XGameSaveCloseContainer(containerHandle);
             Debug.Log("LoadFile hresult : " + ResultCodeHelper.GetFailureReason(hresult) + " for file " + fileName);
             if (hresult != 0)
             {

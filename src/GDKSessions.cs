@@ -36,6 +36,7 @@ public class GDKSessions
     private float mLastLobbyUpdateTime;
 
     private uint mLastPlayerCount;
+    private bool mIsPrivateLobby;
     private UniTask mUpdateLobbyTask = UniTask.CompletedTask;
 
     // Ids of the players already reported as recent players
@@ -177,6 +178,8 @@ public class GDKSessions
         {
             lobbyId = aLobbyId,
         };
+        // Forgets the last lobby's count, so DoUpdate publishes this lobby's count.
+        mLastPlayerCount = 0;
 
         await UpdateLobby(aLobbyId, aIsPrivate);
     }
@@ -190,6 +193,7 @@ public class GDKSessions
             await mUpdateLobbyTask;
         }
 
+        mIsPrivateLobby = aIsPrivate;
         SDK.XBL.XblContextCreateHandle(_currentUser, out XblContextHandle contextHandle);
         XblMultiplayerActivityInfo lobby = GetXblMultiplayerActivity(aCurrentNbrPlayers);
 
@@ -201,6 +205,7 @@ public class GDKSessions
         SDK.XBL.XblMultiplayerActivitySetActivityAsync(contextHandle, lobby, true,
             (int hresult) =>
             {
+                SDK.XBL.XblContextCloseHandle(contextHandle);
                 if (hresult != ResultCodeHelper.Ok)
                 {
                     // A failed set surfaces as an exception from this await; mUpdateLobbyTask is
@@ -229,7 +234,7 @@ public class GDKSessions
             CurrentPlayers = currentPlayersCount,
             MaxPlayers = (uint)PlayerManager.maxPlayers,
             GroupId = mCurrentLobbyData.lobbyId,
-            JoinRestriction = XblMultiplayerActivityJoinRestriction.Followed,
+            JoinRestriction = mIsPrivateLobby ? XblMultiplayerActivityJoinRestriction.InviteOnly : XblMultiplayerActivityJoinRestriction.Followed,
         };
     }
 
@@ -249,6 +254,7 @@ public class GDKSessions
         UniTaskCompletionSource srcTask = new UniTaskCompletionSource();
         SDK.XBL.XblMultiplayerActivityDeleteActivityAsync(contextHandle, (int hresult) =>
         {
+            SDK.XBL.XblContextCloseHandle(contextHandle);
             if (hresult != ResultCodeHelper.Ok)
             {
                 srcTask.TrySetException(new GDKAPIException(String.Format("Error deleting activity with code {0}", hresult), hresult));
@@ -288,9 +294,8 @@ public class GDKSessions
         }
 
 
-        // Replaced on every call; if an earlier call is still waiting, its task is never
-        // completed.
-        socialGroupLoadedTask = new UniTaskCompletionSource();
+        // Shared with an earlier call that is still waiting, so one loaded event completes both.
+        socialGroupLoadedTask ??= new UniTaskCompletionSource();
 
         var hrCreate = SDK.XBL.XblSocialManagerCreateSocialUserGroupFromFilters(_currentUser,
             XblPresenceFilter.All,
@@ -308,6 +313,7 @@ public class GDKSessions
 
         XblSocialManagerUser[] users = null;
         var hrUsers = SDK.XBL.XblSocialManagerUserGroupGetUsers(socialGroup, ref users);
+        SDK.XBL.XblSocialManagerDestroySocialUserGroup(socialGroup);
 
         if (hrUsers != 0)
         {
@@ -355,6 +361,13 @@ public class GDKSessions
             return;
         }
 
+        // The lobby may have been left while the picker was open.
+        if (mCurrentLobbyData == null)
+        {
+            Debug.Log("Not in a lobby, do not send invite.");
+            return;
+        }
+
         Debug.Log(String.Format("Players to send invite to {0}", players.Length));
 
 
@@ -363,6 +376,7 @@ public class GDKSessions
         SDK.XBL.XblMultiplayerActivitySendInvitesAsync(contextHandle, players, true, mCurrentLobbyData.Serialize(),
             (int res) =>
             {
+                SDK.XBL.XblContextCloseHandle(contextHandle);
                 if (res != ResultCodeHelper.Ok)
                 {
                     Debug.Log(String.Format("Error inviting friends to multiplayer activity {0}", res));
@@ -394,7 +408,7 @@ public class GDKSessions
                 // Recorded before the update completes, so a failed update is not retried until
                 // the count changes again.
                 mLastPlayerCount = (uint)Matchmaker.Instance.CurrentLobby.GetPlayerCount();
-                UpdateLobby(mCurrentLobbyData.lobbyId, false, mLastPlayerCount).Forget();
+                UpdateLobby(mCurrentLobbyData.lobbyId, mIsPrivateLobby, mLastPlayerCount).Forget();
             }
 
             UpdateRecentPlayers();
@@ -452,6 +466,7 @@ public class GDKSessions
         SDK.XBL.XblMultiplayerActivityUpdateRecentPlayers(contextHandle, pupdates.ToArray());
         SDK.XBL.XblMultiplayerActivityFlushRecentPlayersAsync(contextHandle, (int hresult) =>
         {
+            SDK.XBL.XblContextCloseHandle(contextHandle);
             Debug.Log("XBOX recent players flushed");
         });
 

@@ -24,11 +24,11 @@ public class SessionsTests
     }
 
     [Fact]
-    public void PlayerCountIsRepublishedAtMostOnceASecond()
+    public void PrivateLobbyCountIsRepublishedAtMostOnceASecond()
     {
         var sessions = Xbox.Ready().Sessions;
-        Xbox.Run(sessions.CreateLobby("count", false));
-        Xbox.Run(sessions.UpdateLobby("count", false, 3));
+        Xbox.Run(sessions.CreateLobby("count", true));
+        Xbox.Run(sessions.UpdateLobby("count", true, 3));
         Assert.Equal(3u, Host.Activity.CurrentPlayers);
 
         Matchmaker.Instance.CurrentLobby.playerCount = 2;
@@ -40,6 +40,7 @@ public class SessionsTests
         Assert.Equal(2u, Host.Activity.CurrentPlayers);
         Xbox.Frames(5, 0.2f);
         Assert.Equal(4u, Host.Activity.CurrentPlayers);
+        Assert.Equal(XblMultiplayerActivityJoinRestriction.InviteOnly, Host.Activity.JoinRestriction);
     }
 
     [Fact]

@@ -19,6 +19,8 @@ namespace Unity.XGamingRuntime
         public static readonly List<(ulong[] Xuids, string ConnectionString)> SentInvites = new();
         public static readonly List<ulong> RecentPlayers = new();
         public static int OpenProviders;
+        /// <summary>Container, update, context and social group handles created and not yet closed.</summary>
+        public static int OpenHandles;
 
         internal static readonly Queue<Action> TaskQueue = new();
         internal static readonly Dictionary<(ulong, string), Dictionary<string, Dictionary<string, byte[]>>> Saves = new();
@@ -99,8 +101,19 @@ namespace Unity.XGamingRuntime
                 provider.Containers[containerName] = blobs = new();
             }
             containerContext = new XGameSaveContainerHandle { Provider = provider, Blobs = blobs };
+            Host.OpenHandles++;
             return HR.S_OK;
         }
+
+        static void Release(object handle)
+        {
+            if (handle != null)
+            {
+                Host.OpenHandles--;
+            }
+        }
+
+        public static void XGameSaveCloseContainer(XGameSaveContainerHandle context) => Release(context);
 
         static int Check(XGameSaveContainerHandle container) =>
             container == null ? HR.E_INVALIDARG : container.Provider.Open ? HR.S_OK : HR.E_GS_HANDLE_EXPIRED;
@@ -130,8 +143,11 @@ namespace Unity.XGamingRuntime
         {
             var hr = Check(container);
             updateContext = hr == HR.S_OK ? new XGameSaveUpdateHandle { Container = container } : null;
+            Host.OpenHandles += hr == HR.S_OK ? 1 : 0;
             return hr;
         }
+
+        public static void XGameSaveCloseUpdate(XGameSaveUpdateHandle context) => Release(context);
 
         static int Submit(XGameSaveUpdateHandle update, Action<Dictionary<string, byte[]>> change)
         {
@@ -195,8 +211,11 @@ namespace Unity.XGamingRuntime
             public static int XblContextCreateHandle(XUserHandle user, out XblContextHandle context)
             {
                 context = new XblContextHandle();
+                Host.OpenHandles++;
                 return HR.S_OK;
             }
+
+            public static void XblContextCloseHandle(XblContextHandle xboxLiveContextHandle) => Release(xboxLiveContextHandle);
 
             /// <summary>Multiplayer activity calls: refused while the user lacks the multiplayer privilege.</summary>
             static void Multiplayer(Action apply, Action<int> completionRoutine) =>
@@ -243,7 +262,14 @@ namespace Unity.XGamingRuntime
                 XblRelationshipFilter filter, out XblSocialManagerUserGroupHandle group)
             {
                 group = new XblSocialManagerUserGroupHandle { Users = Host.Friends.ToArray() };
+                Host.OpenHandles++;
                 Host.SocialEvents.Add(new XblSocialManagerEvent { EventType = XblSocialManagerEventType.SocialUserGroupLoaded });
+                return HR.S_OK;
+            }
+
+            public static int XblSocialManagerDestroySocialUserGroup(XblSocialManagerUserGroupHandle group)
+            {
+                Release(group);
                 return HR.S_OK;
             }
 

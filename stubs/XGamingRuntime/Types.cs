@@ -93,7 +93,7 @@ namespace Unity.XGamingRuntime
         public XblSocialManagerEventType EventType;
     }
 
-    public enum XblMultiplayerActivityJoinRestriction { Followed }
+    public enum XblMultiplayerActivityJoinRestriction { InviteOnly = 1, Followed = 2 }
     public enum XblMultiplayerActivityEncounterType { Default }
     public enum XblSocialManagerExtraDetailLevel { NoExtraDetail }
     public enum XblPresenceFilter { All }
