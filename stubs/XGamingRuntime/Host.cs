@@ -100,9 +100,14 @@ namespace Unity.XGamingRuntime
             {
                 provider.Containers[containerName] = blobs = new();
             }
-            containerContext = new XGameSaveContainerHandle { Provider = provider, Blobs = blobs };
-            Host.OpenHandles++;
+            containerContext = Open(new XGameSaveContainerHandle { Provider = provider, Blobs = blobs });
             return HR.S_OK;
+        }
+
+        static T Open<T>(T handle)
+        {
+            Host.OpenHandles++;
+            return handle;
         }
 
         static void Release(object handle)
@@ -142,8 +147,7 @@ namespace Unity.XGamingRuntime
             out XGameSaveUpdateHandle updateContext)
         {
             var hr = Check(container);
-            updateContext = hr == HR.S_OK ? new XGameSaveUpdateHandle { Container = container } : null;
-            Host.OpenHandles += hr == HR.S_OK ? 1 : 0;
+            updateContext = hr == HR.S_OK ? Open(new XGameSaveUpdateHandle { Container = container }) : null;
             return hr;
         }
 
@@ -210,8 +214,7 @@ namespace Unity.XGamingRuntime
         {
             public static int XblContextCreateHandle(XUserHandle user, out XblContextHandle context)
             {
-                context = new XblContextHandle();
-                Host.OpenHandles++;
+                context = Open(new XblContextHandle());
                 return HR.S_OK;
             }
 
@@ -261,8 +264,7 @@ namespace Unity.XGamingRuntime
             public static int XblSocialManagerCreateSocialUserGroupFromFilters(XUserHandle user, XblPresenceFilter presenceDetailLevel,
                 XblRelationshipFilter filter, out XblSocialManagerUserGroupHandle group)
             {
-                group = new XblSocialManagerUserGroupHandle { Users = Host.Friends.ToArray() };
-                Host.OpenHandles++;
+                group = Open(new XblSocialManagerUserGroupHandle { Users = Host.Friends.ToArray() });
                 Host.SocialEvents.Add(new XblSocialManagerEvent { EventType = XblSocialManagerEventType.SocialUserGroupLoaded });
                 return HR.S_OK;
             }
