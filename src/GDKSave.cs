@@ -81,7 +81,6 @@ public class GDKSave
 
         SDK.XGameSaveInitializeProviderAsync(_user, GdkPlatformSettings.gameConfigScid, false, (hr, gameSaveProviderHandle) =>
         {
-            string result = string.Format("HResult 0x{0:x} ({1})", hr, Unity.XGamingRuntime.HR.NameOf(hr));
             // This specific failure code is accepted like a success and the returned handle is
             // kept; any other failure rejects the task.
             if (Unity.XGamingRuntime.Interop.HR.SUCCEEDED(hr) || hr == unchecked((int)0x80830004))
@@ -104,7 +103,6 @@ public class GDKSave
         
         SDK.XGameSaveInitializeProviderAsync(null, GdkPlatformSettings.gameConfigScid, false, (hr, gameSaveProviderHandle) =>
         {
-            string result = string.Format("HResult 0x{0:x} ({1})", hr, Unity.XGamingRuntime.HR.NameOf(hr));
             if (Unity.XGamingRuntime.Interop.HR.SUCCEEDED(hr) || hr == unchecked((int)0x80830004))
             {
                 _localSaveProvider = gameSaveProviderHandle;
@@ -122,7 +120,7 @@ public class GDKSave
 
         // Waits for both providers. If either failed, the exception is thrown here. Only the user
         // provider's result code is returned.
-        var (response, responseResponse) = await UniTask.WhenAll(srcTask.Task, srcTaskLocal.Task);
+        var (response, _) = await UniTask.WhenAll(srcTask.Task, srcTaskLocal.Task);
         
         return response;
     }
@@ -289,7 +287,7 @@ public class GDKSave
                     Debug.Log($"GameCorePlatformStorage:: DeleteFile:: {fileName} deleted successfully.");
                     taskSrc.TrySetResult(true);
                 }
-                else if (hresult == unchecked((int)0x80830008))
+                else if (hresult == HR.E_GS_BLOB_NOT_FOUND)
                 {
                     Debug.Log($"GameCorePlatformStorage:: DeleteFile:: Blob {fileName} not found, nothing to delete.");
                     taskSrc.TrySetResult(false);
