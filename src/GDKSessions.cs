@@ -70,13 +70,13 @@ public class GDKSessions
         SDK.XGameInviteRegisterForEvent(OnGameInviteReceived, out mInviteRegistrationToken);
     }
 
-    private Cysharp.Threading.Tasks.UniTask OnSuspend()
+    private UniTask OnSuspend()
     {
         Debug.Log("GameCorePlatformStorage :: OnSuspend");
 
         SDK.XGameInviteUnregisterForEvent(mInviteRegistrationToken);
 
-        return Cysharp.Threading.Tasks.UniTask.CompletedTask;
+        return UniTask.CompletedTask;
     }
 
     #endregion
@@ -339,7 +339,7 @@ public class GDKSessions
         // player is preselected.
         SDK.XGameUiShowPlayerPickerAsync(_currentUser, "Invite Friends",
             playerIds, Array.Empty<ulong>(), 0, (uint)PlayerManager.maxPlayers,
-            (int res, ulong[] pls) =>
+            (int res, ulong[] pickedPlayers) =>
             {
                 if (res != ResultCodeHelper.Ok)
                 {
@@ -347,7 +347,7 @@ public class GDKSessions
                     return;
                 }
 
-                srcTask.TrySetResult(pls);
+                srcTask.TrySetResult(pickedPlayers);
             });
 
 
@@ -425,45 +425,45 @@ public class GDKSessions
             return;
         }
 
-        List<XblMultiplayerActivityRecentPlayerUpdate> pupdates = CollectionPool<List<XblMultiplayerActivityRecentPlayerUpdate>, XblMultiplayerActivityRecentPlayerUpdate>.Get();
-        foreach (LobbyPlayer mLobbySlot in LobbyManager.instance.lobbySlots)
+        List<XblMultiplayerActivityRecentPlayerUpdate> playerUpdates = CollectionPool<List<XblMultiplayerActivityRecentPlayerUpdate>, XblMultiplayerActivityRecentPlayerUpdate>.Get();
+        foreach (LobbyPlayer lobbySlot in LobbyManager.instance.lobbySlots)
         {
-            if (mLobbySlot == null) continue;
-            if (mLobbySlot.platformUniqueID == null) continue;
+            if (lobbySlot == null) continue;
+            if (lobbySlot.platformUniqueID == null) continue;
 
             // Each Xbox player is reported only once per lobby session, which keeps repeated
             // flushes from happening every second.
-            if (mRecentPlayers.Contains(mLobbySlot.platformUniqueID)) continue;
-            if (mLobbySlot.IsLocalPlayer) continue;
+            if (mRecentPlayers.Contains(lobbySlot.platformUniqueID)) continue;
+            if (lobbySlot.IsLocalPlayer) continue;
 
 
 
-            if (mLobbySlot.platform != LobbyPlayer.SocialPlatform.XboxLive)
+            if (lobbySlot.platform != LobbyPlayer.SocialPlatform.XboxLive)
             {
                 continue;
             }
 
             // Added before the flush runs; a failed flush is not retried for that player.
-            mRecentPlayers.Add(mLobbySlot.platformUniqueID);
+            mRecentPlayers.Add(lobbySlot.platformUniqueID);
 
             var player = new XblMultiplayerActivityRecentPlayerUpdate();
 
             // platformUniqueID is expected to be a decimal XUID for XboxLive slots; a non-numeric
             // value throws here.
-            player.Xuid = ulong.Parse(mLobbySlot.platformUniqueID);
+            player.Xuid = ulong.Parse(lobbySlot.platformUniqueID);
             player.EncounterType = XblMultiplayerActivityEncounterType.Default;
 
-            pupdates.Add(player);
+            playerUpdates.Add(player);
         }
 
-        if (pupdates.Count == 0)
+        if (playerUpdates.Count == 0)
         {
-            CollectionPool<List<XblMultiplayerActivityRecentPlayerUpdate>, XblMultiplayerActivityRecentPlayerUpdate>.Release(pupdates);
+            CollectionPool<List<XblMultiplayerActivityRecentPlayerUpdate>, XblMultiplayerActivityRecentPlayerUpdate>.Release(playerUpdates);
             return;
         }
 
         SDK.XBL.XblContextCreateHandle(_currentUser, out XblContextHandle contextHandle);
-        SDK.XBL.XblMultiplayerActivityUpdateRecentPlayers(contextHandle, pupdates.ToArray());
+        SDK.XBL.XblMultiplayerActivityUpdateRecentPlayers(contextHandle, playerUpdates.ToArray());
         SDK.XBL.XblMultiplayerActivityFlushRecentPlayersAsync(contextHandle, (int hresult) =>
         {
             SDK.XBL.XblContextCloseHandle(contextHandle);
@@ -472,7 +472,7 @@ public class GDKSessions
 
         // The list goes back to the pool after ToArray has copied its items, so the pool can reuse
         // it.
-        CollectionPool<List<XblMultiplayerActivityRecentPlayerUpdate>, XblMultiplayerActivityRecentPlayerUpdate>.Release(pupdates);
+        CollectionPool<List<XblMultiplayerActivityRecentPlayerUpdate>, XblMultiplayerActivityRecentPlayerUpdate>.Release(playerUpdates);
     }
 
     #region Social manager
