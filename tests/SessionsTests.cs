@@ -18,6 +18,9 @@ public class SessionsTests
         Assert.Equal((uint)PlayerManager.maxPlayers, activity.MaxPlayers);
         Assert.Equal(XblMultiplayerActivityJoinRestriction.Followed, activity.JoinRestriction);
 
+        // DoUpdate publishes the new lobby's count once the throttle allows; let that settle first.
+        Xbox.Frames(3, 1.1f);
+        activity = Host.Activity;
         Xbox.Run(sessions.CreateLobby("create", false));
         Xbox.Frames(2);
         Assert.Same(activity, Host.Activity);
